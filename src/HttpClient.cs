@@ -32,8 +32,8 @@ namespace Txs
             {
                 Interlocked.Increment(ref nbthreads);
                 ns = client.GetStream();
-                sr = new StreamReader(ns, Encoding.Default);
-                sw = new StreamWriter(ns, Encoding.Default);
+                sr = new StreamReader(ns, Encoding.GetEncoding(1252));
+                sw = new StreamWriter(ns, Encoding.GetEncoding(1252));
         
                 if (nbthreads > 100)
                 {
@@ -127,7 +127,7 @@ namespace Txs
                                     switch (matchenc.Groups[1].Value.ToLower())
                                     {
                                         case "utf-8":
-                                            Encoding enc = Encoding.Default;
+                                            Encoding enc = Encoding.GetEncoding(1252);
                                             byte[] doubleutf8bytes = enc.GetBytes(content);
                                             content = Encoding.UTF8.GetString(doubleutf8bytes);
                                             break;
