@@ -66,17 +66,15 @@ namespace Txs.Tests
         public void RefusedRequestsGetTheirStatus(string requestLine, string status)
         {
             server.Write("a.txt", "plain");
-            byte[] response = TestServer.Send(server.Port, requestLine + "\r\n\r\n");
-            Assert.StartsWith(status, TestServer.Windows1252.GetString(response));
+            Assert.StartsWith(status, TestServer.Send(server.Port, requestLine + "\r\n\r\n"));
         }
 
         [Fact]
         public void KeepAliveConnectionAnswersTwoRequests()
         {
             server.Write("a.txt", "plain");
-            byte[] response = TestServer.Send(server.Port,
+            string text = TestServer.Send(server.Port,
                 "GET /a.txt HTTP/1.1\r\nConnection: Keep-Alive\r\n\r\nGET /a.txt HTTP/1.1\r\nConnection: close\r\n\r\n");
-            string text = TestServer.Windows1252.GetString(response);
             Assert.Equal(2, Regex.Matches(text, "200 OK\r\nContent-Length: 5\r\n").Count);
             Assert.EndsWith("\r\n\r\nplain", text);
         }
@@ -90,7 +88,7 @@ namespace Txs.Tests
             Process txs = Process.Start(start);
             try
             {
-                string response = TestServer.Windows1252.GetString(TestServer.Send(33000, "GET / HTTP/1.1\r\n\r\n"));
+                string response = TestServer.Send(33000, "GET / HTTP/1.1\r\n\r\n");
                 Assert.Contains("Txs XML script server", response);
             }
             finally

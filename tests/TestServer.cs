@@ -43,8 +43,8 @@ namespace Txs.Tests
             File.WriteAllText(path, text);
         }
 
-        /// <summary>Sends raw request text and reads all bytes until the server closes.</summary>
-        public static byte[] Send(int port, string request)
+        /// <summary>Sends raw request text and reads the response until the server closes.</summary>
+        public static string Send(int port, string request)
         {
             for (int tries = 0; ; tries++)
             {
@@ -57,7 +57,7 @@ namespace Txs.Tests
                         byte[] bytes = Windows1252.GetBytes(request);
                         ns.Write(bytes, 0, bytes.Length);
                         ns.CopyTo(response);
-                        return response.ToArray();
+                        return Windows1252.GetString(response.ToArray());
                     }
                 }
                 catch (SocketException)
@@ -70,13 +70,13 @@ namespace Txs.Tests
 
         public string Get(string url, string headers = "")
         {
-            return Windows1252.GetString(Send(Port, "GET " + url + " HTTP/1.1\r\n" + headers + "Host: x\r\n\r\n"));
+            return Send(Port, "GET " + url + " HTTP/1.1\r\n" + headers + "Host: x\r\n\r\n");
         }
 
         public string Post(string url, string body)
         {
-            return Windows1252.GetString(Send(Port, "POST " + url + " HTTP/1.1\r\nContent-Length: "
-                + Windows1252.GetByteCount(body) + "\r\n\r\n" + body));
+            return Send(Port, "POST " + url + " HTTP/1.1\r\nContent-Length: "
+                + Windows1252.GetByteCount(body) + "\r\n\r\n" + body);
         }
 
         public static string Body(string response)
