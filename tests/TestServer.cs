@@ -4,6 +4,11 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using Xunit;
+
+// HttpServer and HttpClient keep their DocumentStorage in a static field, as the program has one:
+// test servers run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Txs.Tests
 {
