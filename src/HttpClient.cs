@@ -63,7 +63,9 @@ namespace Txs
                         int i = 0;
                         while ((i = url.IndexOf("%", i)) != -1)
                         {
+                            int length = url.Length;
                             url = url.Substring(0, i) + Uri.HexUnescape(url, ref i) + url.Substring(i);
+                            i -= length - url.Length;
                         }
                         request = null;
                         try
@@ -116,27 +118,30 @@ namespace Txs
                                 content += new string(chunk, 0, nchars);
                                 contentLength -= nchars;
                             }
-                            Regex xmldeclre = new Regex("<\\?[^\\?]*\\?>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-                            Match matchxmldecl = xmldeclre.Match(content);
-                            if (matchxmldecl.Success)
+                            if (content != null)
                             {
-                                Regex encre = new Regex("encoding\\s*=\\s*\"([^\"]*)\"", RegexOptions.IgnoreCase | RegexOptions.Compiled);
-                                Match matchenc = encre.Match(matchxmldecl.Groups[0].Value);
-                                if (matchenc.Success)
+                                Regex xmldeclre = new Regex("<\\?[^\\?]*\\?>", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+                                Match matchxmldecl = xmldeclre.Match(content);
+                                if (matchxmldecl.Success)
                                 {
-                                    switch (matchenc.Groups[1].Value.ToLower())
+                                    Regex encre = new Regex("encoding\\s*=\\s*\"([^\"]*)\"", RegexOptions.IgnoreCase | RegexOptions.Compiled);
+                                    Match matchenc = encre.Match(matchxmldecl.Groups[0].Value);
+                                    if (matchenc.Success)
                                     {
-                                        case "utf-8":
-                                            Encoding enc = Encoding.GetEncoding(1252);
-                                            byte[] doubleutf8bytes = enc.GetBytes(content);
-                                            content = Encoding.UTF8.GetString(doubleutf8bytes);
-                                            break;
+                                        switch (matchenc.Groups[1].Value.ToLower())
+                                        {
+                                            case "utf-8":
+                                                Encoding enc = Encoding.GetEncoding(1252);
+                                                byte[] doubleutf8bytes = enc.GetBytes(content);
+                                                content = Encoding.UTF8.GetString(doubleutf8bytes);
+                                                break;
+                                        }
                                     }
                                 }
+                                content = xmldeclre.Replace(content, "");
+                                Regex spacesbeforexmldeclre = new Regex("^\\s+");
+                                content = spacesbeforexmldeclre.Replace(content, "");
                             }
-                            content = xmldeclre.Replace(content, "");
-                            Regex spacesbeforexmldeclre = new Regex("^\\s+");
-                            content = spacesbeforexmldeclre.Replace(content, "");
                         }
 
                         keepAlive &= nbthreads <= 10;

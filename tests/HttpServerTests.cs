@@ -53,6 +53,7 @@ namespace Txs.Tests
             string file = server.Get("/a.txt");
             Assert.Equal("plain", TestServer.Body(file));
             Assert.DoesNotContain("Content-Type", file);
+            Assert.Equal("plain", TestServer.Body(server.Get("/%61%2Etxt")));
 
             string index = server.Get("/d/");
             Assert.Equal("<xhtml/>", TestServer.Body(index));

@@ -27,6 +27,7 @@ namespace Txs.Tests
                 + "<result xmlns:txs=\"http://sourceforge.net/projects/txs\"><dummy /></result>", get);
 
             Assert.Contains("><a>1</a></result>", server.Post("/echo.txs", "  <a>1</a>"));
+            Assert.Contains("><dummy /></result>", server.Post("/echo.txs", ""));
             string utf8 = TestServer.Windows1252.GetString(Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?><a>é</a>"));
             Assert.Contains("><a>é</a></result>", server.Post("/echo.txs", utf8));
 
