@@ -87,7 +87,7 @@ namespace Txs
                                 if (j == -1)
                                 {
                                     Error(400, "Mauvais entête: " + request);
-                                    break;
+                                    return;
                                 }
                                 headerTag = request.Substring(0, j).ToLower();
                                 string headerValue = request.Substring(j + 1).Trim();
@@ -326,6 +326,10 @@ namespace Txs
                                         }
                                         // ignore write exceptions e.g. "client closed unexpectedly"
                                         catch {}    
+                                        finally
+                                        {
+                                            fs.Close();
+                                        }
                                     }
                                     break;
                             }    
