@@ -31,7 +31,7 @@ namespace Txs
                     string xmlargs = @"<txs:args xmlns:txs=""http://sourceforge.net/projects/txs"">";
                     for (int i=1; i<args.Length; i++)
                     {
-                        xmlargs += "<txs:arg><![CDATA[" + args[i] + "]]></txs:arg>";
+                        xmlargs += "<txs:arg><![CDATA[" + args[i].Replace("]]>", "]]]]><![CDATA[>") + "]]></txs:arg>";
                     }
                     xmlargs += "</txs:args>";
                     Txs.ScriptEngine.Execute(txsinitspath, xmlargs, ds);
