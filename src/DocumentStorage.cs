@@ -5,17 +5,17 @@ namespace Txs {
     /// name. Only the first ndocs slots are in use, and they fill in order.
     /// </summary>
     class DocumentStorage {
-        private System.Xml.XmlDocument[] docs;
+        private XmlDocument[] docs;
         private string[]  docsn;
         private string[]  docsfn;
         private int ndocs = 0;
         public DocumentStorage(int limit) {
-            docs = new System.Xml.XmlDocument[limit];
+            docs = new XmlDocument[limit];
             docsn = new string[limit];
             docsfn = new string[limit];
             ndocs = 0;
         }
-        public System.Xml.XmlDocument getDocument(string name) {
+        public XmlDocument getDocument(string name) {
             int k =0;
             for(;k<ndocs;k++) {
                 if(name==docsn[k])
@@ -24,7 +24,7 @@ namespace Txs {
             // An unknown name takes the next free slot. Once limit names are stored, a new name
             // indexes past the arrays and throws IndexOutOfRangeException.
             if(k>=ndocs) {
-                docs[k] = new System.Xml.XmlDocument();
+                docs[k] = new XmlDocument();
                 docsn[k] = name;
                 ndocs++;
             }
@@ -39,7 +39,7 @@ namespace Txs {
             // Linking an unknown name also creates its empty document, so the two registries stay
             // in step.
             if(k>=ndocs) {
-                docs[k] = new System.Xml.XmlDocument();
+                docs[k] = new XmlDocument();
                 docsn[k] = name;
                 ndocs++;
             }
